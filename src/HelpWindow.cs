@@ -229,7 +229,7 @@ namespace MixShot {
             // Only "uk" and "en" get a subfolder; every other language uses the root. For example
             // ("en", "capture") gives ".../mixshot/en/help/#capture".
             string sub = lang == "uk" ? "uk/" : lang == "en" ? "en/" : "";
-            return "https://help.example/mixshot/" + sub + "help/"
+            return "https://shots.example/mixshot/" + sub + "help/"
                 + (string.IsNullOrEmpty(topicId) ? "" : "#" + topicId);
         }
 

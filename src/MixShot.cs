@@ -255,7 +255,7 @@ namespace MixShot
         /// <summary>
         /// Both the mailto URI and the on-screen notice use this address.
         /// </summary>
-        public const string Address = "feedback@mixshot.example";
+        public const string Address = "feedback@mailbox.example";
 
         public static string Subject(FeedbackKind k, string lang)
         {
@@ -549,7 +549,7 @@ namespace MixShot
             // A paste can be arbitrarily long; the cap keeps the generated
             // preview fast.
             UserText.MaxLength = 1000000;
-            if (kind == FeedbackKind.Error)
+            if (kind == FeedbackKind.Bug)
                 UserText.Text = L10n.T("Что делали: …\r\nЧто ожидали: …\r\nЧто случилось: …");
             panel.Controls.Add(UserText, 0, 1);
 

@@ -272,7 +272,7 @@ namespace MixShot
                     UpdateWindows.ApplyChoice(st, info, window.Choice, delegate(string url)
                     {
                         try { Process.Start(url); }
-                        catch { Toast(L10n.T("Не удалось открыть страницу скачивания. Откройте https://downloads.example/#download в браузере.")); }
+                        catch { Toast(L10n.T("Не удалось открыть страницу скачивания. Откройте https://shots.example/mixshot/#download в браузере.")); }
                     });
                 }
             }
