@@ -187,6 +187,9 @@ namespace MixShot
 
                 // Fallback path when WM_MOUSEWHEEL is ignored by the target window
                 RunScrollKeysTest(outDir);
+
+                // Whole page of the window in front through the page hotkey
+                RunPageHotkeyTest(app);
             }
             catch (Exception ex) { fails++; log.AppendLine("EXCEPTION " + ex); }
             return Finish(outDir, app);
@@ -359,6 +362,38 @@ namespace MixShot
                 foreach (Form w in new System.Collections.ArrayList(Application.OpenForms))
                     if (w is ResultViewer) { viewers++; w.Close(); }
                 Check("Result viewer window opened", viewers == 1, "viewers=" + viewers);
+                f.Close();
+            }
+        }
+
+        static void RunPageHotkeyTest(TrayApp app)
+        {
+            // The page hotkey finds the page area of the window in front (its scrollable child),
+            // scrolls it and opens the stitched image in the result viewer.
+            int gotH = -1;
+            app.ScrollFinished += delegate(Bitmap b) { gotH = b.Height; };
+            using (Form f = new Form())
+            {
+                f.Text = "MixShot page hotkey test";
+                f.FormBorderStyle = FormBorderStyle.FixedToolWindow;
+                f.StartPosition = FormStartPosition.Manual;
+                f.Location = new Point(300, 150);
+                f.ClientSize = new Size(660, 560);
+                f.TopMost = true;
+                f.AutoScroll = true;
+                f.Controls.Add(new TallPanel());
+                f.Show();
+                f.Activate();
+                Pump(delegate { return false; }, 600);
+                app.PostPageHotkeyMessage();
+                bool done = Pump(delegate { return gotH >= 0; }, 120000);
+                Pump(delegate { return false; }, 500);
+                int viewers = 0;
+                foreach (Form w in new System.Collections.ArrayList(Application.OpenForms))
+                    if (w is ResultViewer) { viewers++; w.Close(); }
+                Check("Page hotkey stitches the window in front and opens the viewer",
+                    done && gotH > f.ClientSize.Height && viewers == 1,
+                    "got height " + gotH + " via " + app.LastRegionMethod + ", viewers=" + viewers);
                 f.Close();
             }
         }
