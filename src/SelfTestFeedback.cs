@@ -186,8 +186,17 @@ namespace MixShot
                 var old = System.Threading.Thread.CurrentThread.CurrentUICulture;
                 try
                 {
-                    System.Threading.Thread.CurrentThread.CurrentUICulture =
-                        new System.Globalization.CultureInfo(culture);
+                    try
+                    {
+                        System.Threading.Thread.CurrentThread.CurrentUICulture =
+                            new System.Globalization.CultureInfo(culture);
+                    }
+                    catch (System.Globalization.CultureNotFoundException)
+                    {
+                        // A runtime without this culture fails the check, and the rest of the suite still runs.
+                        Check("Windows culture " + culture, false, "the runtime has no such culture");
+                        continue;
+                    }
                     // With "auto", the two-letter prefix of the Windows UI culture decides the
                     // language, so "ru-KZ" must give "ru" and not "kk".
                     Check("Windows culture " + culture, L10n.Resolve("auto") == culture.Substring(0, 2), "");
@@ -452,6 +461,43 @@ namespace MixShot
             });
             Check("Updates check uses one injected download",
                 calls == 1 && info != null && info.Version.ToString() == "9.9.9", "");
+
+            // The real download, pointed by MIXSHOT_UPDATE_URL at a one-shot server on 127.0.0.1
+            // that records the request and answers with a manifest.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            string savedUrl = Environment.GetEnvironmentVariable("MIXSHOT_UPDATE_URL"), request = "";
+            try
+            {
+                System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        using (var client = listener.AcceptTcpClient())
+                        using (var stream = client.GetStream())
+                        {
+                            var reader = new StreamReader(stream);
+                            for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                                request += line + "\n";
+                            byte[] reply = System.Text.Encoding.ASCII.GetBytes(
+                                "HTTP/1.0 200 OK\r\nContent-Type: text/plain\r\n\r\nversion=1.6.1\n");
+                            stream.Write(reply, 0, reply.Length);
+                        }
+                    }
+                    catch { }
+                });
+                Environment.SetEnvironmentVariable("MIXSHOT_UPDATE_URL", "http://127.0.0.1:"
+                    + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/version.txt");
+                info = Updates.Check(Updates.Fetch);
+                Check("Updates fetch reads manifest from local server through MIXSHOT_UPDATE_URL",
+                    info != null && info.Version.ToString() == "1.6.1"
+                    && request.StartsWith("GET /version.txt") && request.Contains("User-Agent: MixShot/1.5.0"), request);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MIXSHOT_UPDATE_URL", savedUrl);
+                listener.Stop();
+            }
 
             string file = Path.GetFullPath(Path.Combine(outDir, "updates-settings.ini"));
             try
