@@ -327,7 +327,7 @@ namespace MixShot
             // the whole window by itself.
             int gotH = -1, gotW = -1;
             app.ScrollFinished += delegate(Bitmap b) { gotH = b.Height; gotW = b.Width; };
-            using (Form f = new Form())
+            using (Form f = new WheelForm())
             {
                 f.Text = "MixShot scroll ui test";
                 f.FormBorderStyle = FormBorderStyle.FixedToolWindow;
@@ -355,6 +355,9 @@ namespace MixShot
                 ov.SimButton("scroll");
                 Pump(delegate { return app.Current == null; }, 1500);
                 Check("Scroll button closes the overlay and starts capture", app.Current == null, "");
+                // Windows activates the window left in front when the overlay closes; Mono's X11
+                // driver sends the wheel to the control it last focused and refocuses nothing.
+                f.Activate();
                 bool done = Pump(delegate { return gotH >= 0; }, 120000);
                 Check("Whole page captured through UI path (6000 px)", done && gotH == 6000 && gotW == 640, "got " + gotW + "x" + gotH);
                 Pump(delegate { return false; }, 500);
@@ -372,7 +375,7 @@ namespace MixShot
             // scrolls it and opens the stitched image in the result viewer.
             int gotH = -1;
             app.ScrollFinished += delegate(Bitmap b) { gotH = b.Height; };
-            using (Form f = new Form())
+            using (Form f = new WheelForm())
             {
                 f.Text = "MixShot page hotkey test";
                 f.FormBorderStyle = FormBorderStyle.FixedToolWindow;
@@ -392,7 +395,7 @@ namespace MixShot
                 foreach (Form w in new System.Collections.ArrayList(Application.OpenForms))
                     if (w is ResultViewer) { viewers++; w.Close(); }
                 Check("Page hotkey stitches the window in front and opens the viewer",
-                    done && gotH > f.ClientSize.Height && viewers == 1,
+                    done && gotH == TallPanel.Total && viewers == 1,
                     "got height " + gotH + " via " + app.LastRegionMethod + ", viewers=" + viewers);
                 f.Close();
             }
@@ -458,7 +461,7 @@ namespace MixShot
         // result is compared pixel by pixel with the page itself.
         static void RunScrollTest(string outDir)
         {
-            using (Form f = new Form())
+            using (Form f = new WheelForm())
             {
                 f.Text = "MixShot scroll test";
                 f.FormBorderStyle = FormBorderStyle.FixedToolWindow;
@@ -523,10 +526,21 @@ namespace MixShot
                 Size = new Size(640, Total);
                 BackColor = Color.White;
             }
+            private Bitmap page;
+            // The page is drawn once into a bitmap, so that the screen and DrawToBitmap show the
+            // same pixels: libgdiplus rasterises text differently on an X window than on a bitmap.
             protected override void OnPaint(PaintEventArgs e)
             {
+                if (page == null)
+                {
+                    page = new Bitmap(Width, Total);
+                    using (Graphics pg = Graphics.FromImage(page)) { pg.Clear(BackColor); DrawPage(pg); }
+                }
+                e.Graphics.DrawImageUnscaled(page, 0, 0);
+            }
+            private void DrawPage(Graphics g)
+            {
                 Random rnd = new Random(42);
-                Graphics g = e.Graphics;
                 using (Font f = new Font("Segoe UI", 14, FontStyle.Bold, GraphicsUnit.Pixel))
                 {
                     for (int y = 0; y < Total; y += 40)
@@ -548,16 +562,27 @@ namespace MixShot
                 if (m.Msg == 522) return; // WM_MOUSEWHEEL swallowed
                 base.WndProc(ref m);
             }
-            protected override bool ProcessCmdKey(ref Message msg, Keys k)
+            // OnKeyDown, not ProcessCmdKey: Mono's Application.DoEvents never calls PreProcessMessage.
+            protected override void OnKeyDown(KeyEventArgs e)
             {
                 int cur = -AutoScrollPosition.Y;
-                if (k == Keys.Next)
+                if (e.KeyCode == Keys.Next)
                 {
                     AutoScrollPosition = new Point(0, cur + (int)(ClientSize.Height * 0.875));
-                    return true;
+                    e.Handled = true;
                 }
-                if (k == Keys.Home) { AutoScrollPosition = new Point(0, 0); return true; }
-                return base.ProcessCmdKey(ref msg, k);
+                if (e.KeyCode == Keys.Home) { AutoScrollPosition = new Point(0, 0); e.Handled = true; }
+                base.OnKeyDown(e);
+            }
+        }
+
+        // Form that scrolls by the wheel's Delta, as .NET's ScrollableControl does
+        // (Mono's scrolls a whole page per notch).
+        sealed class WheelForm : Form
+        {
+            protected override void OnMouseWheel(MouseEventArgs e)
+            {
+                AutoScrollPosition = new Point(0, -AutoScrollPosition.Y - e.Delta);
             }
         }
     }

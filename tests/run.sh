@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds MixShot.exe and the user32 stand-in, then runs both in-app suites headless under Xvfb:
 # SelfTest (--selftest, a real TrayApp) and SelfTestFeedback (--unittest). Prints both logs and a
-# last line "N passed, N failed"; exits non-zero on any failure other than the two known host limits.
+# last line "N passed, N failed"; exits non-zero on any failure other than the known host limits.
 set -u
 cd "$(dirname "$0")/.."
 root=$(pwd)
@@ -33,11 +33,6 @@ limit() {
         "Clipboard holds image of selection size"*) echo "Mono 6.8's clipboard never returns an image" ;;
         "Unwritable store returns null without throwing"*) echo "'|' and '\\' are legal in Linux file names" ;;
         "Windows culture ru-KZ"*) echo "Mono 6.8 has no ru-KZ culture" ;;
-        "Stitched page height equals page height"*|"Stitched pixels match the real page (no seams / duplicates)"*|\
-        "Whole page captured through UI path (6000 px)"*)
-            echo "Mono's ScrollableControl scrolls a whole page per wheel notch, so the test page's frames never overlap" ;;
-        "Wheel ignored: stitched height equals page height"*|"Wheel ignored: stitched pixels match the real page"*)
-            echo "Mono's Application.DoEvents skips PreProcessMessage, so the test form's ProcessCmdKey never sees Page Down" ;;
     esac
 }
 passed=0; failed=0
