@@ -14,5 +14,7 @@ if [ -z "${DISPLAY:-}" ]; then
     sleep 1
     echo "MixShot runs on $DISPLAY"
 fi
+# The autostart key that every Windows profile has, for "Start with Windows"; Mono's registry starts empty.
+mkdir -p "$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"
 export LD_LIBRARY_PATH="$root/stubs/user32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$root/stubs:$PATH" MONO_IOMAP=all
 exec mono bin/Debug/net48/MixShot.exe "$@"

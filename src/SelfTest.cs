@@ -6,6 +6,8 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Collections.Generic;
+using System.Reflection;
+using Microsoft.Win32;
 
 namespace MixShot
 {
@@ -190,6 +192,9 @@ namespace MixShot
 
                 // Whole page of the window in front through the page hotkey
                 RunPageHotkeyTest(app);
+
+                // "Start with Windows" toggled from the tray menu
+                RunAutostartTest(app);
             }
             catch (Exception ex) { fails++; log.AppendLine("EXCEPTION " + ex); }
             return Finish(outDir, app);
@@ -399,6 +404,31 @@ namespace MixShot
                     "got height " + gotH + " via " + app.LastRegionMethod + ", viewers=" + viewers);
                 f.Close();
             }
+        }
+
+        static void RunAutostartTest(TrayApp app)
+        {
+            // Clicked as a user clicks it: the first click writes the Run value with the program's
+            // path, the second removes it, and the check mark follows the registry.
+            const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+            Func<object> value = delegate
+            {
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run)) return k == null ? null : k.GetValue("MixShot");
+            };
+            ToolStripMenuItem item = (ToolStripMenuItem)typeof(TrayApp)
+                .GetField("autoItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+            object before = value();
+            if (item.Checked) item.PerformClick();
+            item.PerformClick();
+            object on = value();
+            bool checkedOn = item.Checked;
+            item.PerformClick();
+            object off = value();
+            Check("Start with Windows: a click writes the Run value with the program's path, the next removes it",
+                on != null && on.ToString().Contains(Application.ExecutablePath) && checkedOn && off == null && !item.Checked,
+                "on=" + on + " checked=" + checkedOn + ", off=" + off + " checked=" + item.Checked);
+            if (before != null)
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run, true)) k.SetValue("MixShot", before);
         }
 
         static void RunScrollKeysTest(string outDir)

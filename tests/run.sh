@@ -10,6 +10,8 @@ make -s -C stubs/user32 || exit 1
 
 work=$(mktemp -d)
 mkdir -p "$work/home/.config/MixShot"
+# The autostart key that every Windows profile has; Mono's registry starts empty.
+mkdir -p "$work/home/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"
 printf 'UpdateCheck=0\nWelcome=1\n' > "$work/home/.config/MixShot/settings.ini"
 display=99
 while [ -e "/tmp/.X11-unix/X$display" ] || [ -e "/tmp/.X$display-lock" ]; do display=$((display + 1)); done
