@@ -17,6 +17,13 @@ namespace MixShot {
         private readonly List<HelpTopic> shown = new List<HelpTopic>();
         private readonly Label hint = new Label();
         private readonly LinkLabel web = new LinkLabel();
+        // The view draws with the fonts it was given for as long as it lives, so the topic fonts
+        // and the spacer fonts (one per gap size) are made once and released with the window.
+        private readonly Font hTitle = new Font("Segoe UI", 20f, FontStyle.Bold, GraphicsUnit.Pixel);
+        private readonly Font hSec = new Font("Segoe UI", 15f, FontStyle.Bold, GraphicsUnit.Pixel);
+        private readonly Font body = new Font("Segoe UI", 14f, FontStyle.Regular, GraphicsUnit.Pixel);
+        private readonly Font bold = new Font("Segoe UI", 14f, FontStyle.Bold, GraphicsUnit.Pixel);
+        private readonly Dictionary<int, Font> spacers = new Dictionary<int, Font>();
 
         public HelpWindow(string hotkey, string pageHotkey) {
             this.hotkey = hotkey;
@@ -153,17 +160,16 @@ namespace MixShot {
                 view.SelectionLength = 0;
                 // The spacer is an empty line whose font height in pixels sets the gap, so
                 // spaceAfter 8 gives roughly an 8-pixel gap.
-                view.SelectionFont = new Font("Segoe UI", spaceAfter, FontStyle.Regular, GraphicsUnit.Pixel);
+                Font gap;
+                if (!spacers.TryGetValue(spaceAfter, out gap))
+                    spacers[spaceAfter] = gap = new Font("Segoe UI", spaceAfter, FontStyle.Regular, GraphicsUnit.Pixel);
+                view.SelectionFont = gap;
                 view.AppendText("\n");
             }
         }
 
         private void Render(HelpTopic t) {
             view.Clear();
-            var hTitle = new Font("Segoe UI", 20f, FontStyle.Bold, GraphicsUnit.Pixel);
-            var hSec = new Font("Segoe UI", 15f, FontStyle.Bold, GraphicsUnit.Pixel);
-            var body = new Font("Segoe UI", 14f, FontStyle.Regular, GraphicsUnit.Pixel);
-            var bold = new Font("Segoe UI", 14f, FontStyle.Bold, GraphicsUnit.Pixel);
             var ink = Color.FromArgb(28, 34, 48);
             var muted = Color.FromArgb(91, 100, 117);
 
@@ -248,6 +254,18 @@ namespace MixShot {
             // read-only text view.
             if (k == (Keys.F | Keys.Control)) { search.Focus(); return true; }
             return base.ProcessCmdKey(ref msg, k);
+        }
+
+        protected override void Dispose(bool disposing) {
+            // Icon.FromHandle does not own the handle that GetHicon made; it and the fonts are
+            // released after the window and its controls are gone.
+            Font own = Font;
+            Icon icon = Icon;
+            base.Dispose(disposing);
+            if (!disposing) return;
+            Native.DestroyIcon(icon.Handle);
+            foreach (Font f in spacers.Values) f.Dispose();
+            foreach (Font f in new[] { own, hTitle, hSec, body, bold }) f.Dispose();
         }
     }
 }

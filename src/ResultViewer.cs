@@ -24,7 +24,7 @@ namespace MixShot {
                             (int)(wa.Height * 0.85));
             StartPosition = FormStartPosition.CenterScreen;
             // The temporary bitmap is disposed once GetHicon has made a separate icon handle from
-            // it.
+            // it; Icon.FromHandle does not own that handle, so OnFormClosed destroys it.
             using (Bitmap ib = IconFactory.Make(32)) Icon = Icon.FromHandle(ib.GetHicon());
 
             ToolStrip ts = new ToolStrip();
@@ -88,6 +88,7 @@ namespace MixShot {
             // The viewer owns the bitmap passed in, so it frees it when the window closes; callers
             // must not use it afterwards.
             bmp.Dispose();
+            Native.DestroyIcon(Icon.Handle);
         }
 
         // Холст с прокруткой: изображение масштабируется по ширине окна
