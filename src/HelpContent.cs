@@ -12,9 +12,8 @@ namespace MixShot {
         public static List<HelpTopic> Topics(string lang, string hotkey, string pageHotkey) {
             System.Func<List<HelpTopic>> set;
             List<HelpTopic> ts = TopicSets.TryGetValue(lang, out set) ? set() : TopicsEn();
-            string ver = "1.5.0";
             foreach (HelpTopic t in ts) {
-                t.Body = t.Body.Replace("{HK}", hotkey).Replace("{PHK}", pageHotkey).Replace("{VER}", ver);
+                t.Body = t.Body.Replace("{HK}", hotkey).Replace("{PHK}", pageHotkey).Replace("{VER}", Updates.CurrentVersion);
             }
             return ts;
         }
@@ -571,8 +570,7 @@ namespace MixShot {
             foreach (HelpTopic t in topics) {
                 sb.AppendLine("## " + t.Title); sb.AppendLine();
                 bool heading = false, bullet = false;
-                foreach (string raw in t.Body.Split('\n')) {
-                    string l = raw;
+                foreach (string l in t.Body.Split('\n')) {
                     if (l.StartsWith("| ")) {
                         if (bullet) { sb.AppendLine(); bullet = false; }
                         sb.AppendLine(l);

@@ -7,12 +7,12 @@ namespace MixShot
     // Hidden window that owns the two global hotkeys and turns WM_HOTKEY into events.
     internal sealed class HotkeyWindow : NativeWindow, IDisposable
     {
-        private const int WM_HOTKEY = 0x0312, Id = 19800, Id2 = 19801;
+        internal const int WM_HOTKEY = 0x0312, Id = 19800, PageId = 19801;
 
         [DllImport("user32.dll")] private static extern bool RegisterHotKey(IntPtr h, int id, uint mod, uint vk);
         [DllImport("user32.dll")] private static extern bool UnregisterHotKey(IntPtr h, int id);
 
-        public event Action Pressed, Pressed2;
+        public event Action Pressed, PagePressed;
 
         public HotkeyWindow()
         {
@@ -24,7 +24,7 @@ namespace MixShot
         public bool Register(HotkeyOption o) { return Register(Id, o); }
 
         // Whole-page capture hotkey, the same way.
-        public bool Register2(HotkeyOption o) { return Register(Id2, o); }
+        public bool RegisterPage(HotkeyOption o) { return Register(PageId, o); }
 
         private bool Register(int id, HotkeyOption o)
         {
@@ -38,7 +38,7 @@ namespace MixShot
             {
                 int id = m.WParam.ToInt32();
                 if (id == Id && Pressed != null) Pressed();
-                if (id == Id2 && Pressed2 != null) Pressed2();
+                if (id == PageId && PagePressed != null) PagePressed();
                 return;
             }
             base.WndProc(ref m);
@@ -47,7 +47,7 @@ namespace MixShot
         public void Dispose()
         {
             UnregisterHotKey(Handle, Id);
-            UnregisterHotKey(Handle, Id2);
+            UnregisterHotKey(Handle, PageId);
             // Mono 6.8's X11 driver takes every window it destroys for a control's and throws
             // here; the window then goes with the process.
             try { DestroyHandle(); }

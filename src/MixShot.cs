@@ -158,7 +158,7 @@ namespace MixShot
                 StringComparer.OrdinalIgnoreCase);
         }
 
-        // The newest report that was not yet offered to the player, or
+        // The newest report that was not yet offered to the user, or
         // null: a report is offered once, then never again.
         public static string Pending()
         {
@@ -300,7 +300,7 @@ namespace MixShot
             return text;
         }
 
-        // The body the player sees and sends, without the mail subject:
+        // The body the user sees and sends, without the mail subject:
         // the header, what they wrote, the system sections when they left
         // them in, and for a crash the exception itself. Scrubbed of profile
         // paths which would otherwise leak via the exe path.
@@ -309,7 +309,7 @@ namespace MixShot
         {
             StringBuilder sb = new StringBuilder();
             // Without system information the version falls back to the constant string.
-            sb.AppendLine("MixShot " + (info == null ? "1.5.0" : info.AppVersion));
+            sb.AppendLine("MixShot " + (info == null ? Updates.CurrentVersion : info.AppVersion));
             sb.AppendLine(userText ?? "");
             if (includeSystem)
             {
@@ -607,7 +607,7 @@ namespace MixShot
             RefreshPreview();
         }
 
-        // The exact text sent: what the player wrote, then the system
+        // The exact text sent: what the user wrote, then the system
         // sections when enabled, or for a crash the report itself.
         private string Body()
         {

@@ -13,7 +13,7 @@ namespace MixShot
         public static SystemInfo Collect(Settings st)
         {
             SystemInfo info = new SystemInfo();
-            info.AppVersion = "1.5.0";
+            info.AppVersion = Updates.CurrentVersion;
             const string nt = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
             info.Windows = WindowsName(Read(nt, "ProductName"), Read(nt, "DisplayVersion") ?? Read(nt, "ReleaseId"),
                 Read(nt, "CurrentBuildNumber")) + "; " + Environment.OSVersion.VersionString;

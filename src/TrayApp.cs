@@ -51,7 +51,7 @@ namespace MixShot
             L10n.Lang = L10n.Resolve(st.Lang);
             hw = new HotkeyWindow();
             hw.Pressed += delegate { Capture(); };
-            hw.Pressed2 += delegate { Dbg.Log("page hotkey pressed"); CapturePageOfActiveWindow(true); };
+            hw.PagePressed += delegate { Dbg.Log("page hotkey pressed"); CapturePageOfActiveWindow(true); };
             BuildMenu();
             ni = new NotifyIcon();
             trayIcon = MakeTrayIcon(false);
@@ -76,7 +76,7 @@ namespace MixShot
             RegisterHotkey(false);
             // Захват страницы целиком: три комбинации по очереди, минуя конфликты
             for (int i = 0; i < PageOptions.Length && ActivePageHotkey < 0; i++)
-                if (hw.Register2(PageOptions[i])) ActivePageHotkey = i;
+                if (hw.RegisterPage(PageOptions[i])) ActivePageHotkey = i;
             Dbg.Log("page hotkey slot=" + ActivePageHotkey);
             if (st.Welcome == 0 && Environment.GetEnvironmentVariable("MIXSHOT_NOWELCOME") == null)
             {
@@ -232,9 +232,9 @@ namespace MixShot
                 UpdateInfo info = manualUpdate;
                 manualUpdate = null;
                 manualResultPending = false;
-                // "1.5.0" is compared as the running version here, in the balloon text and in the
-                // update window.
-                if (info != null && Updates.IsNewer(info.Version, "1.5.0"))
+                // Updates.CurrentVersion is compared as the running version here, in the balloon
+                // text and in the update window.
+                if (info != null && Updates.IsNewer(info.Version, Updates.CurrentVersion))
                     ShowUpdateWindow(info);
                 else
                     Toast(UpdateWindows.ManualMessage(info));
@@ -250,11 +250,11 @@ namespace MixShot
                 updateDialogPending = false;
                 ShowUpdateWindow(update);
             }
-            else if (st.UpdateCheck == 1 && Updates.ShouldNotify(update, "1.5.0", st.SkippedVersion))
+            else if (st.UpdateCheck == 1 && Updates.ShouldNotify(update, Updates.CurrentVersion, st.SkippedVersion))
             {
                 balloonUpdate = update;
                 ni.ShowBalloonTip(6000, "MixShot", string.Format(
-                    L10n.T("Доступна MixShot {0}. У вас {1}."), update.Version, "1.5.0"), ToolTipIcon.Info);
+                    L10n.T("Доступна MixShot {0}. У вас {1}."), update.Version, Updates.CurrentVersion), ToolTipIcon.Info);
             }
         }
 
@@ -266,7 +266,7 @@ namespace MixShot
             updateWindowOpen = true;
             try
             {
-                using (UpdateAvailableWindow window = new UpdateAvailableWindow(info, "1.5.0"))
+                using (UpdateAvailableWindow window = new UpdateAvailableWindow(info, Updates.CurrentVersion))
                 {
                     window.ShowDialog();
                     UpdateWindows.ApplyChoice(st, info, window.Choice, delegate(string url)
@@ -412,7 +412,7 @@ namespace MixShot
         public void PostHotkeyMessage()
         {
             // WM_HOTKEY в окно (для тестов)
-            PostMessage(hw.Handle, 0x0312, (IntPtr)19800, IntPtr.Zero);
+            PostMessage(hw.Handle, HotkeyWindow.WM_HOTKEY, (IntPtr)HotkeyWindow.Id, IntPtr.Zero);
         }
 
         public event Action<Bitmap> ScrollFinished;
@@ -421,7 +421,7 @@ namespace MixShot
 
         private void StartScroll(Rectangle r) { RunScrollJob(delegate { return r; }, 900, false, IntPtr.Zero); }
 
-        public void PostPageHotkeyMessage() { PostMessage(hw.Handle, 0x0312, (IntPtr)19801, IntPtr.Zero); }
+        public void PostPageHotkeyMessage() { PostMessage(hw.Handle, HotkeyWindow.WM_HOTKEY, (IntPtr)HotkeyWindow.PageId, IntPtr.Zero); }
 
         public void CapturePageOfActiveWindow(bool foregroundOnly)
         {
@@ -434,21 +434,21 @@ namespace MixShot
             if (!foregroundOnly) PageRegion.BringToFront(target);
             RunScrollJob(delegate
             {
-                string m = ""; Rectangle vv = Rectangle.Empty;
+                string m = ""; Rectangle region = Rectangle.Empty;
                 // The result of the last attempt is kept even if it is still blank or heuristic.
                 // An empty rectangle is reported to the user as "no region".
                 for (int attempt = 0; attempt < 14; attempt++)
                 {
-                    vv = PageRegion.Find(target, out m);
-                    bool blankCandidate = !vv.IsEmpty && ScrollCapture.IsRegionBlank(vv);
-                    Dbg.Log("region attempt " + attempt + ": " + vv + " via " + m + (blankCandidate ? " (blank)" : ""));
+                    region = PageRegion.Find(target, out m);
+                    bool blankCandidate = !region.IsEmpty && ScrollCapture.IsRegionBlank(region);
+                    Dbg.Log("region attempt " + attempt + ": " + region + " via " + m + (blankCandidate ? " (blank)" : ""));
                     // Пустую область и эвристику на первых попытках повторяем после паузы
                     if (!blankCandidate && (m != "heuristic" || attempt >= 3)) break;
                     Thread.Sleep(500);
                 }
                 LastRegionMethod = m;
-                Dbg.Log("target=" + target + " region=" + vv + " via " + m);
-                return vv;
+                Dbg.Log("target=" + target + " region=" + region + " via " + m);
+                return region;
             }, 150, true, target);
         }
         public string LastRegionMethod = "";
@@ -480,7 +480,7 @@ namespace MixShot
             // Tests the high bit (0x8000) of each key state, which is set while the key is down,
             // for Ctrl, Shift, Alt and the left, right and middle mouse buttons. OR-ing the six
             // shorts first keeps a set high bit in the combined value.
-            return ((GetAsyncKeyState(0x11) | GetAsyncKeyState(0x10) | GetAsyncKeyState(0x12) |
+            return ((GetAsyncKeyState(Native.VK_CONTROL) | GetAsyncKeyState(Native.VK_SHIFT) | GetAsyncKeyState(Native.VK_MENU) |
                      GetAsyncKeyState(0x01) | GetAsyncKeyState(0x02) | GetAsyncKeyState(0x04)) & 0x8000) != 0;
         }
 
@@ -704,15 +704,15 @@ namespace MixShot
         }
 
         public static readonly HotkeyOption[] Options = new HotkeyOption[] {
-            new HotkeyOption("PrintScreen", 0, 0x2C),
-            new HotkeyOption("Ctrl+PrintScreen", 2, 0x2C),
-            new HotkeyOption("Ctrl+Alt+A", 3, (uint)Keys.A),
-            new HotkeyOption("Ctrl+Shift+X", 6, (uint)Keys.X) };
+            new HotkeyOption("PrintScreen", 0, Native.VK_SNAPSHOT),
+            new HotkeyOption("Ctrl+PrintScreen", Native.MOD_CONTROL, Native.VK_SNAPSHOT),
+            new HotkeyOption("Ctrl+Alt+A", Native.MOD_CONTROL | Native.MOD_ALT, (uint)Keys.A),
+            new HotkeyOption("Ctrl+Shift+X", Native.MOD_CONTROL | Native.MOD_SHIFT, (uint)Keys.X) };
         // Захват страницы целиком. Ctrl+Shift+PrintScreen основное, за ним две запасные комбинации.
         public static readonly HotkeyOption[] PageOptions = new HotkeyOption[] {
-            new HotkeyOption("Ctrl+Shift+PrintScreen", 2u | 4u, 0x2C),
-            new HotkeyOption("Ctrl+Alt+P", 3, (uint)Keys.P),
-            new HotkeyOption("Ctrl+Shift+F9", 2u | 4u, (uint)Keys.F9) };
+            new HotkeyOption("Ctrl+Shift+PrintScreen", Native.MOD_CONTROL | Native.MOD_SHIFT, Native.VK_SNAPSHOT),
+            new HotkeyOption("Ctrl+Alt+P", Native.MOD_CONTROL | Native.MOD_ALT, (uint)Keys.P),
+            new HotkeyOption("Ctrl+Shift+F9", Native.MOD_CONTROL | Native.MOD_SHIFT, (uint)Keys.F9) };
         public int ActivePageHotkey = -1;
     }
 }
