@@ -261,13 +261,13 @@ namespace MixShot
 
             // A segment moves when enough of its colourful rows reappear shifted by the best
             // offset; one that does not move but keeps its rows in place is static.
-            int cx = 0, cy = 0, cc = 0;
+            int movedRows = 0, candidateRows = 0, movingSegs = 0;
             StringBuilder segs = new StringBuilder();
             for (int s = 0; s < Segs; s++)
             {
                 uint[] os = oldSeg[s], cs = curSeg[s];
                 bool[] co = colourful[s];
-                int moved = 0, total = 0, sum = 0, val = 0;
+                int moved = 0, total = 0, stayed = 0, stillTotal = 0;
                 for (int i = 0; i + best < h; i++)
                 {
                     if (!co[i + best]) continue;
@@ -277,24 +277,24 @@ namespace MixShot
                 for (int i = 0; i < h; i++)
                 {
                     if (!co[i]) continue;
-                    val++;
-                    if (os[i] == cs[i]) sum++;
+                    stillTotal++;
+                    if (os[i] == cs[i]) stayed++;
                 }
                 // A segment moves only when at least 40% of its candidate rows, and at least 3 of
                 // them, match at the best offset.
                 bool moving = total > 0 && moved >= total * 0.4 && moved >= 3;
                 if (moving)
                 {
-                    cx += moved; cy += total; cc++;
+                    movedRows += moved; candidateRows += total; movingSegs++;
                 }
-                else if (val >= 6 && sum >= val * 0.85)
+                else if (stillTotal >= 6 && stayed >= stillTotal * 0.85)
                     isStatic[s] = true;
                 segs.Append(moving ? 'M' : isStatic[s] ? 'S' : '.');
             }
-            Trace.AppendLine("  best=" + best + " moving=" + cx + "/" + cy + " segs=" + segs);
+            Trace.AppendLine("  best=" + best + " moving=" + movedRows + "/" + candidateRows + " segs=" + segs);
             // Fewer than 6 matching rows over all moving segments is treated as no shift, so a few
             // chance hash matches cannot produce a step.
-            return cc == 0 || cx < 6 ? 0 : best;
+            return movingSegs == 0 || movedRows < 6 ? 0 : best;
         }
 
         // the most common colour of each segment, sampled at every third pixel
@@ -413,13 +413,13 @@ namespace MixShot
                             next.Bmp.Dispose();
                             // the wheel may not have reached the top either, so go there
                             // with Home and take the first frame again
-                            Frame a0 = ScrollAndSettle(r, 1);
+                            Frame first = ScrollAndSettle(r, 1);
                             // The first piece and its background colours are replaced, so the
                             // image starts from the frame reached by Home.
                             pieces[0].Dispose();
-                            pieces[0] = (Bitmap)a0.Bmp.Clone();
-                            bgs = SegmentBackgrounds(a0.Bmp);
-                            cur.Bmp.Dispose(); cur = a0;
+                            pieces[0] = (Bitmap)first.Bmp.Clone();
+                            bgs = SegmentBackgrounds(first.Bmp);
+                            cur.Bmp.Dispose(); cur = first;
                             // A count of -1 sends one Page Down.
                             next = ScrollAndSettle(r, -1);
                             progressed = Similarity(cur, next) <= 0.995;
@@ -428,8 +428,8 @@ namespace MixShot
                         // Three retries without movement mean the bottom has been reached.
                         if (!progressed) { next.Bmp.Dispose(); break; }
                     }
-                    bool[] statA;
-                    int d = FindShift(cur.Seg, next.Seg, out statA);
+                    bool[] isStatic;
+                    int d = FindShift(cur.Seg, next.Seg, out isStatic);
                     if (d <= 0)
                     {
                         // the page may not have settled yet, so look once more
@@ -437,7 +437,7 @@ namespace MixShot
                         // The second look waits 450 ms and settles without scrolling again.
                         Thread.Sleep(450);
                         next = Settle(r);
-                        d = FindShift(cur.Seg, next.Seg, out statA);
+                        d = FindShift(cur.Seg, next.Seg, out isStatic);
                     }
                     Trace.AppendLine("k=" + k + " d=" + d);
                     Dbg.Log("step k=" + k + " d=" + d + " total=" + total);
@@ -469,7 +469,7 @@ namespace MixShot
                     {
                         for (int s = 0; s < Segs; s++)
                         {
-                            if (!statA[s]) continue;
+                            if (!isStatic[s]) continue;
                             using (SolidBrush b = new SolidBrush(bgs[s]))
                                 g.FillRectangle(b, SegStart(s, w), 0, SegStart(s + 1, w) - SegStart(s, w), d);
                         }
