@@ -56,10 +56,10 @@ namespace MixShot
                 if ((opt.Mod & Native.MOD_CONTROL) != 0) Native.keybd_event(Native.VK_CONTROL, 0, 0, UIntPtr.Zero);
                 if ((opt.Mod & Native.MOD_ALT) != 0) Native.keybd_event(Native.VK_MENU, 0, 0, UIntPtr.Zero);
                 if ((opt.Mod & Native.MOD_SHIFT) != 0) Native.keybd_event(Native.VK_SHIFT, 0, 0, UIntPtr.Zero);
-                byte pscVk = (byte)(opt.Vk == Native.VK_SNAPSHOT ? 55 : 0);
+                byte pscScan = (byte)(opt.Vk == Native.VK_SNAPSHOT ? 55 : 0);
                 uint pscFlags = opt.Vk == Native.VK_SNAPSHOT ? 1u : 0u; // extended key
-                Native.keybd_event((byte)opt.Vk, pscVk, pscFlags, UIntPtr.Zero);
-                Native.keybd_event((byte)opt.Vk, pscVk, pscFlags | 2, UIntPtr.Zero);
+                Native.keybd_event((byte)opt.Vk, pscScan, pscFlags, UIntPtr.Zero);
+                Native.keybd_event((byte)opt.Vk, pscScan, pscFlags | 2, UIntPtr.Zero);
                 if ((opt.Mod & Native.MOD_SHIFT) != 0) Native.keybd_event(Native.VK_SHIFT, 0, 2, UIntPtr.Zero);
                 if ((opt.Mod & Native.MOD_ALT) != 0) Native.keybd_event(Native.VK_MENU, 0, 2, UIntPtr.Zero);
                 if ((opt.Mod & Native.MOD_CONTROL) != 0) Native.keybd_event(Native.VK_CONTROL, 0, 2, UIntPtr.Zero);
@@ -311,7 +311,7 @@ namespace MixShot
             Check("L10n.T returns English", L10n.T("Выход") == "Exit" && L10n.T("Стрелка") == "Arrow", L10n.T("Выход"));
             L10n.Lang = "ru";
             Check("L10n.T returns Russian", L10n.T("Выход") == "Выход", "");
-            Check("Language auto-detect resolves to ru/en/uk",
+            Check("Language auto-detect resolves to a listed language",
                 Array.IndexOf(L10n.Languages, L10n.Resolve("auto")) >= 0 && L10n.Resolve("en") == "en" && L10n.Resolve("ru") == "ru",
                 L10n.Resolve("auto"));
             L10n.Lang = prevLang;
@@ -364,7 +364,7 @@ namespace MixShot
                 // driver sends the wheel to the control it last focused and refocuses nothing.
                 f.Activate();
                 bool done = Pump(delegate { return gotH >= 0; }, 120000);
-                Check("Whole page captured through UI path (6000 px)", done && gotH == 6000 && gotW == 640, "got " + gotW + "x" + gotH);
+                Check("Whole page captured through UI path (6000 px)", done && gotH == TallPanel.Total && gotW == 640, "got " + gotW + "x" + gotH);
                 Pump(delegate { return false; }, 500);
                 int viewers = 0;
                 foreach (Form w in new System.Collections.ArrayList(Application.OpenForms))

@@ -130,8 +130,7 @@ namespace MixShot
                     // source text; for example, "Выход" maps to "Exit" in English.
                     if (code == "ru") continue;
                     string value;
-                    string key = "Translation " + code + " [" + item.Key + "]";
-                    Check(key, dict.TryGetValue(item.Key, out value) && !string.IsNullOrWhiteSpace(value), "");
+                    Check("Translation " + code + " [" + item.Key + "]", dict.TryGetValue(item.Key, out value) && !string.IsNullOrWhiteSpace(value), "");
                     // A missing key leaves value null. That failure is already recorded above, so
                     // the placeholder scan is skipped to avoid calling Contains on null.
                     if (value == null) continue;
@@ -234,7 +233,7 @@ namespace MixShot
                 if (!uk.TryGetValue(item.Key, out value) || string.IsNullOrWhiteSpace(value) || value == item.Key)
                     missing += item.Key + "; ";
             }
-            Check("Ukrainian Review 2 every English key has a nonempty Ukrainian translation",
+            Check("Ukrainian every English key has a nonempty Ukrainian translation",
                 missing.Length == 0, missing);
             foreach (string key in FeedbackWindow.Keys)
                 Check("Ukrainian feedback key " + key, uk.ContainsKey(key), "");
@@ -244,7 +243,7 @@ namespace MixShot
             var method = typeof(L10n).GetMethod("ResolveCulture");
             foreach (string code in new[] { "uk", "ru", "be", "kk", "de" })
             {
-                Check("Ukrainian Review 1 culture " + code,
+                Check("Ukrainian culture " + code,
                     method != null && (string)method.Invoke(null, new object[] { code })
                         == (code == "be" ? "ru" : code), "");
             }
@@ -258,15 +257,15 @@ namespace MixShot
                 // Resolve("auto") reads the uk-UA culture set just above, so the interface and the
                 // first help topic must come out in Ukrainian.
                 L10n.Lang = L10n.Resolve("auto");
-                Check("Ukrainian Review 1 auto interface and help",
+                Check("Ukrainian auto interface and help",
                     L10n.Lang == "uk" && L10n.T("Выход") == "Вихід"
                     && HelpContent.Topics(L10n.Lang, "A", "B")[0].Title == "Зворотний зв’язок", "");
                 L10n.Lang = L10n.Resolve("uk");
-                Check("Ukrainian Review 3 explicit language switches interface",
+                Check("Ukrainian explicit language switches interface",
                     L10n.Lang == "uk" && L10n.T("Стрелка") == "Стрілка", "");
 
                 using (var help = new HelpWindow("PrintScreen", "Ctrl+Shift+PrintScreen"))
-                    Check("Ukrainian Review 3 F1 window", help.Text == "MixShot — довідка", "");
+                    Check("Ukrainian F1 window", help.Text == "MixShot — довідка", "");
 
                 // The window is opened in English, switched to a non-default topic, and then
                 // refreshed to Ukrainian. This proves that a refresh keeps the selected topic
@@ -286,7 +285,7 @@ namespace MixShot
                     var text = (System.Windows.Forms.RichTextBox)typeof(HelpWindow)
                         .GetField("view", System.Reflection.BindingFlags.Instance
                             | System.Reflection.BindingFlags.NonPublic).GetValue(help);
-                    Check("Ukrainian Review 3 existing help refreshes and preserves topic",
+                    Check("Ukrainian existing help refreshes and preserves topic",
                         help.Text == "MixShot — довідка" && text.Text.StartsWith("Інструменти"), "");
                 }
 
@@ -304,24 +303,23 @@ namespace MixShot
             }
 
             var ru = HelpContent.Topics("ru", "A", "B");
-            // The variable es holds the Ukrainian topics here. Parity is checked between Russian
-            // and Ukrainian help.
-            var es = HelpContent.Topics("uk", "A", "B");
-            bool parity = ru.Count == es.Count;
-            for (int i = 0; i < Math.Min(ru.Count, es.Count); i++)
+            // Parity is checked between Russian and Ukrainian help.
+            var ukTopics = HelpContent.Topics("uk", "A", "B");
+            bool parity = ru.Count == ukTopics.Count;
+            for (int i = 0; i < Math.Min(ru.Count, ukTopics.Count); i++)
             {
-                parity &= ru[i].Id == es[i].Id;
+                parity &= ru[i].Id == ukTopics[i].Id;
                 var ruLines = ru[i].Body.Split('\n');
-                var esLines = es[i].Body.Split('\n');
-                parity &= ruLines.Length == esLines.Length;
-                for (int l = 0; l < Math.Min(ruLines.Length, esLines.Length); l++)
+                var ukLines = ukTopics[i].Body.Split('\n');
+                parity &= ruLines.Length == ukLines.Length;
+                for (int l = 0; l < Math.Min(ruLines.Length, ukLines.Length); l++)
                     foreach (string marker in new[] { "- ", "##", "| " })
-                        parity &= ruLines[l].StartsWith(marker) == esLines[l].StartsWith(marker);
+                        parity &= ruLines[l].StartsWith(marker) == ukLines[l].StartsWith(marker);
                 foreach (string token in new[] { "{HK}", "{PHK}", "{VER}" })
-                    parity &= !es[i].Body.Contains(token);
+                    parity &= !ukTopics[i].Body.Contains(token);
             }
             Check("Ukrainian help topic order markup and resolved placeholders",
-                parity && es[0].Title == "Зворотний зв’язок", "");
+                parity && ukTopics[0].Title == "Зворотний зв’язок", "");
             Check("Ukrainian bug subject", Feedback.Subject(FeedbackKind.Bug, "uk") == "MixShot 1.5.0: помилка", "");
             Check("Ukrainian idea subject", Feedback.Subject(FeedbackKind.Idea, "uk") == "MixShot 1.5.0: ідея", "");
 
@@ -329,7 +327,7 @@ namespace MixShot
             try
             {
                 new Settings { Lang = "uk" }.SaveTo(file);
-                Check("Ukrainian Review 3 isolated settings roundtrip",
+                Check("Ukrainian isolated settings roundtrip",
                     Settings.LoadFrom(file).Lang == "uk", "");
             }
             finally { if (File.Exists(file)) File.Delete(file); }
@@ -367,7 +365,7 @@ namespace MixShot
                 // help checks.
                 L10n.Lang = oldLang;
             }
-            Check("Ukrainian Review 3 language menu selects uk without tray or hotkeys",
+            Check("Ukrainian language menu selects uk without tray or hotkeys",
                 menuOk, "");
 
             var urlMethod = typeof(HelpWindow).GetMethod("OnlineHelpUrl");
@@ -423,7 +421,7 @@ namespace MixShot
                 Updates.SafeUrl("https://shots.example/mixshot/") == "https://shots.example/mixshot/", "");
             // Versions are compared numerically: 1.10 is newer than 1.9. Equal versions written
             // with three or four parts are not newer. An unparseable "v1.5" never counts as newer.
-            Check("Updates Review 5 numeric version comparison",
+            Check("Updates numeric version comparison",
                 Updates.IsNewer(new Version(1, 10, 0), "1.9.0")
                 && !Updates.IsNewer(new Version(1, 5, 0), "1.5.0")
                 && !Updates.IsNewer(new Version(1, 5, 0), "1.5.0.0")
@@ -555,25 +553,24 @@ namespace MixShot
                         _ => notices++);
                     scheduler.Tick(now);
                     scheduler.Tick(now.AddHours(1));
-                    Check("Updates Review 2 consent survives restart " + consent,
+                    Check("Updates consent survives restart " + consent,
                         calls == (consent == 1 ? 1 : 0) && notices == calls,
                         "");
                     // A manual check downloads regardless of consent, adding exactly one call to
                     // the automatic count.
-                    UpdateInfo manualConsent = scheduler.CheckNow();
+                    UpdateInfo manualResult = scheduler.CheckNow();
                     Check("Updates manual check ignores consent " + consent,
-                        manualConsent != null && calls == (consent == 1 ? 2 : 1), "");
+                        manualResult != null && calls == (consent == 1 ? 2 : 1), "");
                 }
             }
             finally { if (File.Exists(file)) File.Delete(file); }
 
-            var now2 = new DateTime(2026, 11, 18, 12, 0, 0, DateTimeKind.Utc);
             foreach (string failure in new[] { "offline", "404", "HTML" })
             {
                 int autoNotices = 0;
                 Settings settings = new Settings { Persist = false,
                     UpdateCheck = 1,
-                    LastUpdateCheck = now2.AddHours(-25).ToString("o") };
+                    LastUpdateCheck = now.AddHours(-25).ToString("o") };
                 // A failed automatic check must leave the timestamp unchanged, so the next tick
                 // retries instead of waiting a full day.
                 string before = settings.LastUpdateCheck;
@@ -582,10 +579,10 @@ namespace MixShot
                     if (failure == "HTML") return "<html>not found</html>";
                     throw new InvalidOperationException(failure);
                 }, () => "idle", _ => autoNotices++);
-                autoScheduler.Tick(now2);
-                Check("Updates Review 1 auto failure silent and timestamp retained " + failure,
+                autoScheduler.Tick(now);
+                Check("Updates auto failure silent and timestamp retained " + failure,
                     autoNotices == 0 && settings.LastUpdateCheck == before, "");
-                Check("Updates Review 1 manual failure message " + failure,
+                Check("Updates manual failure message " + failure,
                     autoScheduler.CheckNow() == null && settings.LastUpdateCheck == before
                     && UpdateWindows.ManualMessage(null) == L10n.T("Не удалось проверить обновления. Проверьте подключение к интернету."), "");
             }
@@ -600,12 +597,12 @@ namespace MixShot
                     UpdateCheck = 1 };
                 var scheduler = new UpdateScheduler(settings, _ => { calls++; return "version=1.6.0"; },
                     () => state, _ => notices++);
-                scheduler.Tick(now2);
-                Check("Updates Review 4 deferred while " + action, calls == 1 && notices == 0, "");
+                scheduler.Tick(now);
+                Check("Updates deferred while " + action, calls == 1 && notices == 0, "");
                 state = "idle";
-                scheduler.Tick(now2.AddMinutes(1));
+                scheduler.Tick(now.AddMinutes(1));
                 scheduler.DeliverPending();
-                Check("Updates Review 4 delivered once when idle after " + action,
+                Check("Updates delivered once when idle after " + action,
                     calls == 1 && notices == 1, "");
             }
 
@@ -614,14 +611,14 @@ namespace MixShot
             Settings skipped = new Settings { Persist = false, UpdateCheck = 1,
                 SkippedVersion = "1.6.0" };
             int notice = 0;
-            new UpdateScheduler(skipped, _ => "version=1.6.0", () => "idle", _ => notice++).Tick(now2);
+            new UpdateScheduler(skipped, _ => "version=1.6.0", () => "idle", _ => notice++).Tick(now);
             Check("Updates skipped release never notifies", notice == 0, "");
             string current = "editor";
             Settings disabled = new Settings { Persist = false, UpdateCheck = 1 };
             int disabledNotices = 0;
             var disabledScheduler = new UpdateScheduler(disabled,
                 _ => "version=1.6.0", () => current, _ => disabledNotices++);
-            disabledScheduler.Tick(now2);
+            disabledScheduler.Tick(now);
             // Turning checks off while a notice is deferred must discard it, so DeliverPending
             // shows nothing.
             disabled.UpdateCheck = 0;
@@ -633,7 +630,7 @@ namespace MixShot
             // The empty timestamp makes the next tick due again. The manual CheckNow result then
             // replaces the deferred automatic notice, so nothing extra appears when idle.
             disabled.LastUpdateCheck = "";
-            disabledScheduler.Tick(now2);
+            disabledScheduler.Tick(now);
             disabledScheduler.CheckNow();
             current = "idle";
             disabledScheduler.DeliverPending();
@@ -645,7 +642,7 @@ namespace MixShot
             var info = new UpdateInfo { Version = new Version(1, 6, 0),
                 Url = "javascript:alert(1)" };
             UpdateWindows.ApplyChoice(skipped, info, UpdateChoice.Download, url => opened = url);
-            Check("Updates Review 3 download validates URL again",
+            Check("Updates download validates URL again",
                 opened == "https://shots.example/mixshot/#download", "");
             // The throwing open callback proves that Later and Skip never open a browser.
             UpdateWindows.ApplyChoice(skipped, info, UpdateChoice.Later, _ => { throw new Exception("unexpected open"); });
@@ -799,13 +796,13 @@ namespace MixShot
             // English is fixed so the notice text is predictable.
             L10n.Lang = "en";
             FeedbackDelivery.Send("subject", "body", actions);
-            Check("Review 1: missing mail application copies report and gives address",
+            Check("Missing mail application copies report and gives address",
                 copied != null && copied.Contains("body") && notice != null && notice.Contains("feedback@mailbox.example"), "");
             string opened = null;
             actions.OpenMail = uri => opened = uri;
             string longReport = new string('я', 5000);
             FeedbackDelivery.Send("subject", longReport, actions);
-            Check("Review 2: long report saved completely and folder opened",
+            Check("Long report saved completely and folder opened",
                 saved != null && saved.Contains(longReport) && folder == "full-report.txt"
                 && opened != null && opened.Length <= 2000, "");
             // A null from Write simulates a failed automatic save. Delivery must then fall back to
@@ -813,7 +810,7 @@ namespace MixShot
             actions.Write = _ => null;
             opened = folder = saved = null;
             FeedbackDelivery.Send("subject", longReport, actions);
-            Check("Review 5: failed automatic save falls back to file dialog",
+            Check("Failed automatic save falls back to file dialog",
                 saved != null && saved.Contains(longReport) && folder == "chosen-report.txt" && opened != null, "");
             // When the dialog is also cancelled, no mail link is opened, because its truncation
             // notice would claim that a saved file exists.
@@ -824,7 +821,7 @@ namespace MixShot
 
             using (var crash = new FeedbackWindow(FeedbackKind.Crash,
                 new Settings { Persist = false }, "in-memory crash", null))
-                Check("Review 5: crash remains visible in memory without report file",
+                Check("Crash remains visible in memory without report file",
                     crash.Preview.Text.Contains("in-memory crash"), "");
         }
 
@@ -842,7 +839,7 @@ namespace MixShot
                 normalDir = dir;
                 File.WriteAllText(Path.Combine(dir, "probe.txt"), "normal completion");
             });
-            Check("Round 2: Temporary store removed after checks",
+            Check("Temporary store removed after checks",
                 normalDir != null && !Directory.Exists(normalDir)
                 && Environment.GetEnvironmentVariable("MIXSHOT_REPORTS_DIR") == original, "");
 
@@ -861,7 +858,7 @@ namespace MixShot
             {
                 simulated = ex.Message == "simulated failed assertion";
             }
-            Check("Round 2: Temporary store removed after failed assertion",
+            Check("Temporary store removed after failed assertion",
                 simulated && failedDir != null && !Directory.Exists(failedDir)
                 && Environment.GetEnvironmentVariable("MIXSHOT_REPORTS_DIR") == original, "");
         }
@@ -895,7 +892,7 @@ namespace MixShot
                 for (int i = 0; i < 7; i++) files.Add(CrashStore.Write("report " + i));
                 DateTime afterWrites = DateTime.Now;
                 string firstName = Path.GetFileName(files[0]) ?? "";
-                Check("Round 2: Store filename uses local current minute",
+                Check("Store filename uses local current minute",
                     firstName.StartsWith("crash-" + beforeWrites.ToString("yyyyMMdd-HHmm",
                         System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal)
                     || firstName.StartsWith("crash-" + afterWrites.ToString("yyyyMMdd-HHmm",
@@ -932,14 +929,14 @@ namespace MixShot
                     throw new Exception("dialog failed");
                 });
                 CrashHandler.Handle(new InvalidOperationException("repeat"), true, (t, b) => shown++);
-                Check("Review 4: handler failure and repeated error cannot loop", shown == 1, "");
+                Check("Handler failure and repeated error cannot loop", shown == 1, "");
 
                 // The valid store is restored first. A background error writes a file without a
                 // dialog; pruning keeps the count at five, and the shown count stays 1.
                 Environment.SetEnvironmentVariable("MIXSHOT_REPORTS_DIR", storeDir);
                 int beforeBackground = Directory.GetFiles(storeDir, "crash-*.txt").Length;
                 CrashHandler.Handle(new InvalidOperationException("background"), false, (t, b) => shown++);
-                Check("Review 4: background error saved without window",
+                Check("Background error saved without window",
                     Directory.GetFiles(storeDir, "crash-*.txt").Length == 5 && CrashStore.Pending() != null
                     && shown == 1 && beforeBackground == 5, "");
                 // A background error raised while a dialog is open must still be written, and it
@@ -978,29 +975,29 @@ namespace MixShot
                 == "%USERPROFILE%\\x %USERPROFILE%", "");
             // The user name is replaced only as a whole word. Parts of identifiers such as
             // UserControl, user32 and User_name, or "_User", stay intact.
-            Check("Round 2: Scrub preserves words and identifiers", Feedback.Scrub(
+            Check("Scrub preserves words and identifiers", Feedback.Scrub(
                 "System.Windows.Forms.UserControl user32.dll _User User_name", @"C:\Users\User", "User")
                 == "System.Windows.Forms.UserControl user32.dll _User User_name", "");
-            Check("Round 2: Scrub still replaces full User profile", Feedback.Scrub(
+            Check("Scrub still replaces full User profile", Feedback.Scrub(
                 @"C:\Users\User\a.txt", @"C:\Users\User", "User") == "%USERPROFILE%\\a.txt", "");
-            Check("Round 2: Scrub replaces only whole username", Feedback.Scrub(
+            Check("Scrub replaces only whole username", Feedback.Scrub(
                 "ivan ivanov (IVAN), ivan_1", null, "ivan") == "%USERPROFILE% ivanov (%USERPROFILE%), ivan_1", "");
-            Check("Round 2: Windows 11 registry product correction",
+            Check("Windows 11 registry product correction",
                 SystemInfo.WindowsName("Windows 10 Pro", "26H2", "26300")
                 == "Windows 11 Pro 26H2 (26300)", "");
-            Check("Round 2: Windows 10 product retained",
+            Check("Windows 10 product retained",
                 SystemInfo.WindowsName("Windows 10 Pro", "22H2", "19045")
                 == "Windows 10 Pro 22H2 (19045)", "");
             // Build 22000 and above is reported as Windows 11 even when the registry product name
             // says Windows 10. An empty release leaves two spaces.
-            Check("Round 2: Windows 11 build threshold",
+            Check("Windows 11 build threshold",
                 SystemInfo.WindowsName("Windows 10 Pro", "", "22000")
                 == "Windows 11 Pro  (22000)"
                 && SystemInfo.WindowsName("Windows 10 Pro", "", "21999")
                 == "Windows 10 Pro  (21999)", "");
             // Null, empty, non-numeric and oversized build values must not throw. A non-numeric
             // build is kept as given with the Windows 10 name.
-            Check("Round 2: Windows name accepts missing and invalid values",
+            Check("Windows name accepts missing and invalid values",
                 SystemInfo.WindowsName(null, null, null) != null
                 && SystemInfo.WindowsName("", "", "") != null
                 && SystemInfo.WindowsName("Windows 10 Pro", "", "unknown")
@@ -1038,7 +1035,7 @@ namespace MixShot
             Check("Mailto body roundtrip", body == "строка 1\r\nA&B?#%", "");
             string decodedSubject = Uri.UnescapeDataString(uri.Substring(
                     uri.IndexOf("?subject=") + 9, uri.IndexOf("&body=") - uri.IndexOf("?subject=") - 9));
-            Check("Review 3: subject roundtrip", decodedSubject == "MixShot 1.5.0: ошибка", "");
+            Check("Subject roundtrip", decodedSubject == "MixShot 1.5.0: ошибка", "");
             // Bare CR, bare LF and CRLF each become exactly one CRLF, never doubled.
             uri = Feedback.MailtoUri("subject", "one\r\ntwo\rthree\nfour", out truncated);
             Check("Mailto normalizes mixed line endings once", Uri.UnescapeDataString(uri
