@@ -9,7 +9,7 @@ namespace MixShot
     {
         public const byte VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_SNAPSHOT = 0x2C;
         public const uint MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4;
-        private const uint KEYEVENTF_KEYUP = 2;
+        public const uint KEYEVENTF_KEYUP = 2;
 
         [StructLayout(LayoutKind.Sequential)]
         public struct POINT { public int X, Y; }

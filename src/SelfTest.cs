@@ -59,10 +59,10 @@ namespace MixShot
                 byte pscScan = (byte)(opt.Vk == Native.VK_SNAPSHOT ? 55 : 0);
                 uint pscFlags = opt.Vk == Native.VK_SNAPSHOT ? 1u : 0u; // extended key
                 Native.keybd_event((byte)opt.Vk, pscScan, pscFlags, UIntPtr.Zero);
-                Native.keybd_event((byte)opt.Vk, pscScan, pscFlags | 2, UIntPtr.Zero);
-                if ((opt.Mod & Native.MOD_SHIFT) != 0) Native.keybd_event(Native.VK_SHIFT, 0, 2, UIntPtr.Zero);
-                if ((opt.Mod & Native.MOD_ALT) != 0) Native.keybd_event(Native.VK_MENU, 0, 2, UIntPtr.Zero);
-                if ((opt.Mod & Native.MOD_CONTROL) != 0) Native.keybd_event(Native.VK_CONTROL, 0, 2, UIntPtr.Zero);
+                Native.keybd_event((byte)opt.Vk, pscScan, pscFlags | Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
+                if ((opt.Mod & Native.MOD_SHIFT) != 0) Native.keybd_event(Native.VK_SHIFT, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
+                if ((opt.Mod & Native.MOD_ALT) != 0) Native.keybd_event(Native.VK_MENU, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
+                if ((opt.Mod & Native.MOD_CONTROL) != 0) Native.keybd_event(Native.VK_CONTROL, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
                 bool opened = Pump(delegate { return app.Current != null; }, 3000);
                 // Some remote-desktop sessions swallow injected key events before hooks see them.
                 log.AppendLine((opened ? "INFO  " : "WARN  ") + "synthetic key injection " + (opened ? "reached the hotkey" : "not delivered by this session; posting WM_HOTKEY directly"));
